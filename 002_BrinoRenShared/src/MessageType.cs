@@ -81,4 +81,25 @@ public enum MessageType : byte
     DirectOffer = 100,
     DirectAnswer = 101,
     TransportSwitch = 102,
+
+    // Names the viewer and the clipboard code use for the same values.
+    Ack = FrameAck,
+    Screen = Frame,
+    TileFrame = FrameTiles,
+    ScreenSize = ScreenInfo,
+    SetVideoQuality = VideoQuality,
+    H264Start = ShareStart,
+    H264Frame = ShareFrame,
+    ScreenShareStop = ShareStop,
+    AudioStreamStart = AudioStart,
+    AudioStreamStop = AudioStop,
+    AudioStreamPacket = AudioData,
+    ClipboardState = ClipboardMode,
+    UserActivity = UserMouseActivity,
+    SetBlockInput = BlockInput,
+    SetAdminCredentials = ElevateWithCredentials,
+    RebootHost = Reboot,
+    OpenAgentAccountSettings = SendSas,
+    /// <summary>From the viewer: 1 asks for 4:4:4 chroma, 0 for the default; a host may ignore it.</summary>
+    SetChromaMode = 103,
 }

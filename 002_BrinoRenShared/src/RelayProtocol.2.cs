@@ -56,6 +56,16 @@ public static class RelayOps
     public const string AttestationChecked = "checked";
 }
 
+// DirectConnection's names for the same ops, so clients and relay speak one set.
+public static partial class RelayProtocol
+{
+    public const string OpPeerStatusReq = RelayOps.Observe, OpPeerStatusRes = RelayOps.Observed;
+    public const string OpStatusBatchReq = RelayOps.Status, OpStatusBatchRes = RelayOps.Statuses;
+    public const string OpLanEndpointReq = RelayOps.Lookup, OpLanEndpointRes = RelayOps.Candidates;
+    // Sent to the host's own listener on a direct link; DirectLicense only names that route, it unlocks nothing.
+    public const string OpConnReq = RelayOps.Direct, OpConnOk = RelayOps.Paired, DirectLicense = RelayOps.Direct;
+}
+
 // Tasti del mouse, come li manda il viewer. Codici di byte fissi: cambiarli romperebbe la compatibilita' tra versioni.
 public enum RemoteMouseButton : byte
 {
@@ -77,4 +87,7 @@ public enum VideoQuality : byte
     High = 1,
     Balanced = 2,
     Fast = 3,
+    // Names the viewer uses for the same values.
+    Speed = Fast,
+    Clarity = High,
 }

@@ -27,7 +27,7 @@ public sealed class RelayMessage
 }
 
 // Protocollo di signaling del server relay: buste JSON in frame uguali al resto.
-public static class RelayProtocol
+public static partial class RelayProtocol
 {
     public const int DefaultPort = 7070;
     public const int MaxMessageLength = 16384;
