@@ -31,4 +31,18 @@ internal static class Brand
             MessageBox.Show(owner, jc.rz.aa(), jc.rz.z(), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
+
+    public static void OpenWebsite(IWin32Window owner = null)
+        {
+        try
+            {
+            BrinoRen.Unattended.AppMode.StartBrowser(Website);
+            }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+            {
+            // As with the contact: when nothing can open the link, the address goes to the clipboard.
+            Clipboard.SetText(Website);
+            MessageBox.Show(owner, "No browser could be opened. The website address was copied to the clipboard:\n" + Website, Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+        }
     }

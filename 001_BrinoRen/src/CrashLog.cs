@@ -40,6 +40,12 @@ internal static class CrashLog
         Record(jc.rz.aB(), null);
         }
 
+    /// <summary>Same as <see cref="Install"/>: sets the log path and installs the handlers once at start.</summary>
+    public static void SetPath(string path) => Install(path);
+
+    /// <summary>Same as <see cref="Record"/>.</summary>
+    public static void Write(string message, Exception exception = null) => Record(message, exception);
+
     /// <summary>
     /// Only I/O and access errors are swallowed; a logging failure must never throw out of a crash
     /// handler.

@@ -254,7 +254,7 @@ internal class Form1 : Form, IHostUi
     /// </summary>
     private void WaitForShowSignal()
     {
-        using EventWaitHandle signal = new EventWaitHandle(false, EventResetMode.AutoReset, FormText.ShowWindowSignalName);
+        using EventWaitHandle signal = new EventWaitHandle(false, EventResetMode.AutoReset, UnattendedNative.ControllerShowEventName);
         // The event is auto-reset, so each Set releases exactly one pass of this loop. The loop
         // ends when the wait fails or the form has been disposed. This thread is a background
         // thread and is never joined.
@@ -517,7 +517,7 @@ internal class Form1 : Form, IHostUi
 
     private void LaunchViewer(string name, string id)
     {
-        ViewerForm viewer = new ViewerForm(_store.RelayServer, id, name, CurrentRemoteId, _store.GetPassword(id), _store.RelayFingerprint, _store.VideoQuality, _store.RecordingFolder, _store.ClipboardEnabledByDefault, new CallerIdentity(_store.RemoteId, _store.RemoteKey, _store.MachineTag), _store);
+        ViewerForm viewer = new ViewerForm(_store.RelayServer, id, name, CurrentRemoteId, _store.GetMachinePassword(id), _store.RelayFingerprint, _store.VideoQuality, _store.RecordingFolder, _store.ClipboardEnabledByDefault, new CallerIdentity(_store.RemoteId, _store.RemoteKey, _store.MachineTag), _store);
         // The viewer is tracked from creation, so it counts against the concurrency limit even
         // before it connects.
         _outgoingViewers.Add(viewer);
@@ -526,7 +526,7 @@ internal class Form1 : Form, IHostUi
         {
             try
             {
-                _store.SaveVideoQuality(q);
+                _store.SetVideoQuality(q);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -556,7 +556,7 @@ internal class Form1 : Form, IHostUi
                 // targets get the password through the registration suggestion instead.
                 if (_store.HasMachine(id) && viewer.UsedPassword is not null)
                 {
-                    _store.SavePassword(id, passwordToRemember);
+                    _store.SetMachinePassword(id, passwordToRemember);
                 }
 
                 RefreshGrids();
@@ -578,7 +578,7 @@ internal class Form1 : Form, IHostUi
         viewer.Show();
     }
 
-    public bool CanAskConsent => !UnattendedNative.HasInteractiveUser(UnattendedNative.CurrentSessionIdOrInvalid());
+    public bool CanAskConsent => UnattendedNative.HasInteractiveUser(UnattendedNative.CurrentSessionIdOrInvalid());
 
     public string LocalUserName => Environment.UserName;
 
@@ -755,7 +755,7 @@ internal class Form1 : Form, IHostUi
             _store.AddMachine(dialog.MachineName, dialog.MachineId, dialog.Notes, dialog.UserName);
             if (dialog.NewPassword is not null)
             {
-                _store.SavePassword(dialog.MachineId, dialog.NewPassword);
+                _store.SetMachinePassword(dialog.MachineId, dialog.NewPassword);
             }
 
             RefreshGrids();
@@ -795,7 +795,7 @@ internal class Form1 : Form, IHostUi
                 _store.MarkConnected(dialog.MachineId);
                 if (dialog.NewPassword is not null)
                 {
-                    _store.SavePassword(dialog.MachineId, dialog.NewPassword);
+                    _store.SetMachinePassword(dialog.MachineId, dialog.NewPassword);
                 }
 
                 RefreshGrids();
@@ -829,15 +829,15 @@ internal class Form1 : Form, IHostUi
         try
         {
             // The original ID identifies the record, because the dialog may have changed the ID.
-            _store.UpdateMachine(originalId, dialog.MachineName, dialog.MachineId, dialog.Notes, dialog.UserName);
+            _store.AddMachine(originalId, dialog.MachineName, dialog.MachineId, dialog.Notes, dialog.UserName);
             // Forgetting takes precedence over a newly typed password.
             if (dialog.ForgetPassword)
             {
-                _store.SavePassword(dialog.MachineId, null);
+                _store.SetMachinePassword(dialog.MachineId, null);
             }
             else if (dialog.NewPassword is not null)
             {
-                _store.SavePassword(dialog.MachineId, dialog.NewPassword);
+                _store.SetMachinePassword(dialog.MachineId, dialog.NewPassword);
             }
 
             RefreshGrids();
@@ -929,14 +929,14 @@ internal class Form1 : Form, IHostUi
             CallerPolicy? policy = dialog.CallerPolicy;
             if (policy is not null)
             {
-                _store.SaveCallerPolicy(policy.OnlyAllowed, policy.AllowedIds);
+                _store.SetCallerPolicy(policy.OnlyAllowed, policy.AllowedIds);
             }
 
             // A changed license key invalidates the cached online states. Tiles are shown as
             // unknown until a fresh query returns.
             if (dialog.LicenseKey != _store.CustomLicenseKey)
             {
-                _store.SaveCustomLicenseKey(dialog.LicenseKey);
+                _store.SetLicenseKey(dialog.LicenseKey);
                 if (!_serviceMode)
                 {
                     _agent.ApplyCurrentNetworkSettings();
@@ -954,19 +954,19 @@ internal class Form1 : Form, IHostUi
 
             if (dialog.ClipboardEnabledByDefault != _store.ClipboardEnabledByDefault)
             {
-                _store.SaveClipboardEnabledByDefault(dialog.ClipboardEnabledByDefault);
+                _store.SetClipboardEnabledByDefault(dialog.ClipboardEnabledByDefault);
             }
 
             if (dialog.MaxConcurrentOutgoing != _store.MaxConcurrentOutgoing)
             {
-                _store.SaveMaxConcurrentOutgoing(dialog.MaxConcurrentOutgoing);
+                _store.SetMaxConcurrentOutgoing(dialog.MaxConcurrentOutgoing);
             }
 
             // Folder paths are compared without regard to case, so changing only the letter case
             // does not trigger a save.
             if (!string.Equals(dialog.RecordingFolder, _store.RecordingFolder, StringComparison.OrdinalIgnoreCase))
             {
-                _store.SaveRecordingFolder(dialog.RecordingFolder);
+                _store.SetRecordingFolder(dialog.RecordingFolder);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
@@ -996,7 +996,7 @@ internal class Form1 : Form, IHostUi
 
         try
         {
-            _store.SaveRelaySettings(server);
+            _store.SetRelayServer(server);
             if (!_serviceMode)
             {
                 _agent.ApplyCurrentNetworkSettings();
@@ -1075,7 +1075,7 @@ internal class Form1 : Form, IHostUi
     {
         // Logical 96 DPI pixels are scaled to the form's DPI with integer arithmetic. For example,
         // S(42) at 144 DPI is 42 * 144 / 96 = 63, and at 120 DPI it is 52 after truncation.
-        return value * base.DeviceDpi / 96;
+        return value * DeviceDpi / 96;
     }
 
     private Padding S(int left, int top, int right, int bottom)
@@ -1380,7 +1380,7 @@ internal class Form1 : Form, IHostUi
         _targetStatusQuery?.Cancel();
         CancellationTokenSource query = _targetStatusQuery = new CancellationTokenSource();
         ShowTargetStatus(Theme.TextMuted, FormText.TileUnknown);
-        bool? online = await DirectConnection.QueryOnlineStatusAsync(_store.RelayServer, _store.RelayFingerprint, target, query.Token);
+        bool? online = await DirectConnection.IsPeerOnlineAsync(_store.RelayServer, _store.RelayFingerprint, target, query.Token);
         if (query.IsCancellationRequested || IsDisposed)
         {
             return;
@@ -1540,7 +1540,7 @@ internal class Form1 : Form, IHostUi
         Dictionary<string, bool> result;
         try
         {
-            result = await DirectConnection.QueryOnlineStatusesAsync(_store.RelayServer, _store.RelayFingerprint, ids, query.Token);
+            result = await DirectConnection.GetBatchPeerStatusAsync(_store.RelayServer, _store.RelayFingerprint, ids, query.Token);
         }
         catch (Exception ex) when (HostAgent.IsCancellationOrShutdown(ex))
         {
@@ -1872,7 +1872,7 @@ internal class Form1 : Form, IHostUi
         AppNotice? notice;
         try
         {
-            notice = await AppNoticeChecker.QueryAsync();
+            notice = await AppNoticeChecker.FetchAsync();
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException)
         {
@@ -1883,7 +1883,7 @@ internal class Form1 : Form, IHostUi
             return;
         }
         // A notice the user closed stays hidden on every later check.
-        if (notice is null || _store.IsNoticeClosed(notice.Id))
+        if (notice is null || _store.SeenNotice(notice.Id))
         {
             _notice = null;
             _noticeBanner.Visible = false;
@@ -1913,11 +1913,11 @@ internal class Form1 : Form, IHostUi
         // The security popup uses its own closed key, separate from the banner's, so it appears
         // once per notice. The banner can still be shown again until the user closes it.
         string displayKey = FormText.PreviouslyClosedNoticePrefix + notice.Id;
-        if (notice.IsSecurity && !_store.IsNoticeClosed(displayKey))
+        if (notice.IsSecurity && !_store.SeenNotice(displayKey))
         {
             // The popup is marked as seen before it is shown, so a repeat check during the modal
             // cannot show it a second time.
-            _store.CloseNotice(displayKey);
+            _store.DismissNotice(displayKey);
             if (WindowState == FormWindowState.Minimized)
             {
                 WindowState = FormWindowState.Normal;
@@ -1932,7 +1932,7 @@ internal class Form1 : Form, IHostUi
     {
         if (_notice is not null)
         {
-            _store.CloseNotice(_notice.Id);
+            _store.DismissNotice(_notice.Id);
         }
         _notice = null;
         _noticeBanner.Visible = false;
@@ -2036,7 +2036,7 @@ internal class Form1 : Form, IHostUi
         string originalText = _updateLink.Text;
         try
         {
-            if (await AppUpdateUi.InstallAsync(this, release, ActiveSessionCount, ShowDownloadProgress))
+            if (await AppUpdateUi.ConfirmAndInstallAsync(this, release, ActiveSessionCount, ShowDownloadProgress))
             {
                 // A successful install closes the main window.
                 Close();

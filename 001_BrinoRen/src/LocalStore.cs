@@ -138,6 +138,9 @@ internal sealed class LocalStore : IHostIdentity, IHostKeyStore
         get { lock (_gate) return _data.RemoteKey; }
     }
 
+    /// <summary>The credential this host presents to the relay: its remote key.</summary>
+    public string GetIdentityToken() => RemoteKey;
+
     public string RelayServer
     {
         get { lock (_gate) return _data.RelayServer; }
@@ -201,6 +204,10 @@ internal sealed class LocalStore : IHostIdentity, IHostKeyStore
         // Lookups normalize the ID the same way SetHostKey does before storing it.
         lock (_gate) return _data.HostKeys.TryGetValue(RelayProtocol.NormalizeRemoteId(remoteId), out var fingerprint) ? fingerprint : null;
     }
+
+    string? IHostKeyStore.Load(string remoteId) => GetHostKey(remoteId);
+
+    void IHostKeyStore.Save(string remoteId, string fingerprint) => SetHostKey(remoteId, fingerprint);
 
     public void SetHostKey(string remoteId, string fingerprint)
     {
@@ -326,7 +333,7 @@ internal sealed class LocalStore : IHostIdentity, IHostKeyStore
     }
 
     /// <summary>Stores the access password for a saved machine, protected with DPAPI.</summary>
-    public void SetMachinePassword(string machineId, string password)
+    public void SetMachinePassword(string machineId, string? password)
     {
         lock (_gate)
         {
@@ -548,9 +555,8 @@ internal sealed class LocalStore : IHostIdentity, IHostKeyStore
         loaded.LicenseKey = NormalizeLicenseKey(loaded.LicenseKey);
         // Entries with an invalid remote ID or an empty fingerprint are dropped. The dictionary is
         // rebuilt with the ordinal comparer that Clone also uses.
-        loaded.HostKeys = new Dictionary<string, string>(
-            (loaded.HostKeys ?? new Dictionary<string, string>()).Where(kv => RelayProtocol.IsValidRemoteId(kv.Key) && !string.IsNullOrEmpty(kv.Value)),
-            StringComparer.Ordinal);
+        loaded.HostKeys = (loaded.HostKeys ?? new Dictionary<string, string>()).Where(kv => RelayProtocol.IsValidRemoteId(kv.Key) && !string.IsNullOrEmpty(kv.Value))
+            .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
         loaded.History = (loaded.History ?? []).Where(h => h != null).ToList();
         loaded.RecordingFolder = string.IsNullOrWhiteSpace(loaded.RecordingFolder)
             ? SessionRecorder.DefaultFolder
@@ -667,7 +673,7 @@ internal sealed class LocalStore : IHostIdentity, IHostKeyStore
         Machines = data.Machines.Select(m => new MachineEntry
         {
             Name = m.Name, MachineId = m.MachineId, Notes = m.Notes, UserName = m.UserName,
-            ProtectedPassword = m.ProtectedPassword, AddedAt = m.AddedAt, LastConnectedAt = m.LastConnectedAt,
+            ProtectedPassword = m.ProtectedPassword, GroupName = m.GroupName, AddedAt = m.AddedAt, LastConnectedAt = m.LastConnectedAt,
         }).ToList(),
         History = data.History.Select(h => new HistoryEntry
         {

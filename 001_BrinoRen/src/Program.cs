@@ -90,6 +90,9 @@ internal sealed class MachineEntry
     public string UserName { get; set; } = "";
     public string ProtectedPassword { get; set; } = "";
 
+    /// <summary>A short label the user groups machines by (the grid's "Tag" column).</summary>
+    public string GroupName { get; set; } = "";
+
     /// <summary>True when a password is saved. Note Manager builds its own column values,
     /// so this derived flag must be computed inside the object — the JSON serializer would
     /// otherwise keep treating the old stored string as a second "PasswordProtected" column.</summary>

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using BrinoRen.Remote;
 using BrinoRen.Shared;
 using BrinoRen.UI;
+using StringTable = jc.rz;
 
 namespace BrinoRen;
 
@@ -152,7 +153,7 @@ internal sealed class SettingsDialog : Form
         root.Controls.Add(Section(StringTable.BE()));
         _allowedIdsTextBox.Height = D(90);
         _onlyAllowedCheckBox.Checked = callerPolicy?.OnlyAllowed ?? false;
-        _allowedIdsTextBox.Text = callerPolicy == null ? StringTable.e() : CallerPolicy.A(callerPolicy.AllowedIds);
+        _allowedIdsTextBox.Text = callerPolicy == null ? StringTable.e() : CallerPolicy.Format(callerPolicy.AllowedIds);
         // Under an organization lock both controls are disabled and the CallerPolicy property
         // returns null, so the caller keeps its existing policy.
         _allowedIdsTextBox.Enabled = _onlyAllowedCheckBox.Checked && !organizationPolicyLocked;
@@ -290,7 +291,7 @@ internal sealed class SettingsDialog : Form
             // caller list is not returned, so it is not checked either.
             if (_onlyAllowedCheckBox.Enabled && _onlyAllowedCheckBox.Checked)
             {
-                var invalidIds = CallerPolicy.b(_allowedIdsTextBox.Text);
+                var invalidIds = CallerPolicy.ParseInvalid(_allowedIdsTextBox.Text);
                 if (invalidIds.Count > 0)
                 {
                     // At most ten bad entries are listed so the message box stays readable.
@@ -301,7 +302,7 @@ internal sealed class SettingsDialog : Form
                 }
                 // An empty allow-list with the restriction on would refuse every caller, so the
                 // user must confirm; the default button is No.
-                if (CallerPolicy.B(_allowedIdsTextBox.Text).Count == 0 && MessageBox.Show(this,
+                if (CallerPolicy.Parse(_allowedIdsTextBox.Text).Count == 0 && MessageBox.Show(this,
                     StringTable.HU(), StringTable.az(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                     return;
             }
@@ -333,7 +334,7 @@ internal sealed class SettingsDialog : Form
         AcceptButton = okButton;
         CancelButton = cancelButton;
         // The theme is applied last, once every control exists.
-        Theme.A(this);
+        Theme.Apply(this);
     }
 
     /// <summary>
@@ -364,7 +365,7 @@ internal sealed class SettingsDialog : Form
     /// not the same as an empty policy.
     /// </summary>
     public CallerPolicy? CallerPolicy => !_onlyAllowedCheckBox.Enabled ? null :
-        new CallerPolicy(_onlyAllowedCheckBox.Checked, CallerPolicy.B(_allowedIdsTextBox.Text));
+        new CallerPolicy(_onlyAllowedCheckBox.Checked, CallerPolicy.Parse(_allowedIdsTextBox.Text));
     public bool ClipboardEnabledByDefault => _clipboardEnabledCheckBox.Checked;
     public int MaxConcurrentOutgoing => (int)_maxConnections.Value;
     public string RecordingFolder => _recordingFolderTextBox.Text.Trim();
@@ -372,7 +373,7 @@ internal sealed class SettingsDialog : Form
     /// The returned key goes through LocalStore.a, so it can differ from the raw text; the length
     /// check in the OK handler uses this result.
     /// </summary>
-    public string LicenseKey => LocalStore.a(_licenseTextBox.Text);
+    public string LicenseKey => LocalStore.NormalizeLicenseKey(_licenseTextBox.Text);
     public bool ConfigureUnattendedRequested { get; private set; }
 
     private static Label Section(string text)
@@ -412,7 +413,7 @@ internal sealed class SettingsDialog : Form
         _checkUpdatesButton.Text = StringTable.Hv();
         try
         {
-            AppUpdateRelease? release = await AppUpdateChecker.A(cancellation.Token);
+            AppUpdateRelease? release = await AppUpdateChecker.CheckAsync(cancellation.Token);
             // The dialog can be closed while the request is in flight; Dispose cancels the token,
             // but a result that arrives anyway must not touch disposed controls.
             if (IsDisposed)
@@ -425,11 +426,11 @@ internal sealed class SettingsDialog : Form
             }
 
             var owner = Owner as Form1;
-            owner?.A(release);
+            owner?.ShowUpdate(release);
             _checkUpdatesButton.Text = StringTable.Hw();
             // Exit the application only when the update UI reports true; on false the dialog stays
             // open and the finally block restores the button.
-            if (await AppUpdateUi.A(this, release, owner?.ActiveSessionCount ?? 0, SetUpdateCheckProgress))
+            if (await AppUpdateUi.ConfirmAndInstallAsync(this, release, owner?.ActiveSessionCount ?? 0, SetUpdateCheckProgress))
                 Application.Exit();
         }
         catch (OperationCanceledException) when (IsDisposed)
@@ -440,7 +441,7 @@ internal sealed class SettingsDialog : Form
         {
             // Guard again because the exception may surface after the form is gone.
             if (!IsDisposed)
-                MessageBox.Show(this, StringTable.HX() + AppUpdateChecker.A(ex), StringTable.BK(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, StringTable.HX() + AppUpdateChecker.DescribeFailure(ex), StringTable.BK(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         finally
         {

@@ -7,6 +7,8 @@ public sealed class HelloMessage
     public string? Id { get; set; }
     public string? UserName { get; set; }
     public string? Version { get; set; }
+    // Gettone che il relay ha rilasciato al viewer per il suo ID, legato a questo canale.
+    public string? Attestation { get; set; }
 }
 
 // Inizio di un file: il corpo arriva nei FileChunk con lo stesso TransferId.

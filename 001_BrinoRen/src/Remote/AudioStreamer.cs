@@ -81,13 +81,13 @@ sealed class AudioStreamer : IDisposable
             _encoder.Bitrate = 96000;
             OpenCapture();
             _running = true;
-            _thread = new Thread(PumpLoop) { IsBackground = true, Name = NdLoc.TA.DH() };
+            _thread = new Thread(PumpLoop) { IsBackground = true, Name = jc.rz.DH() };
             _thread.Start();
         }
         catch (Exception ex)
         {
-            CrashLog.Write(NdLoc.TA.Dh(), ex);
-            StatusChanged?.Invoke(NdLoc.TA.DI());
+            CrashLog.Write(jc.rz.Dh(), ex);
+            StatusChanged?.Invoke(jc.rz.DI());
             Stop();
         }
     }
@@ -188,7 +188,7 @@ sealed class AudioStreamer : IDisposable
         try { OpenCapture(); }
         catch (Exception devEx)
         {
-            CrashLog.Write(NdLoc.TA.Di(), devEx);
+            CrashLog.Write(jc.rz.Di(), devEx);
             // OpenCapture assigns its fields only after recording starts, so this leaves the
             // fields null after a partial open.
             CloseCapture();
@@ -227,7 +227,7 @@ sealed class AudioStreamer : IDisposable
             catch (Exception busEx)
             {
                 // Mark the capture failed and force a device check on the next pass.
-                CrashLog.Write(NdLoc.TA.DJ(), busEx);
+                CrashLog.Write(jc.rz.DJ(), busEx);
                 _captureFailed = true;
                 // Zero makes the check due on the next pass instead of after the interval.
                 nextDeviceCheck = 0;
@@ -260,8 +260,8 @@ sealed class AudioStreamer : IDisposable
             }
             catch (Exception encEx)
             {
-                CrashLog.Write(NdLoc.TA.Dj(), encEx);
-                StatusChanged?.Invoke(NdLoc.TA.DK());
+                CrashLog.Write(jc.rz.Dj(), encEx);
+                StatusChanged?.Invoke(jc.rz.DK());
                 // An encoder error ends the loop, so streaming stops until Stop and Start are
                 // called again.
                 break;

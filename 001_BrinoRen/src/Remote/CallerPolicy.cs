@@ -30,8 +30,8 @@ sealed class CallerPolicy
     /// <summary>The line the host shows for a denied caller — what shows up in
     /// logs, so it must never contain the allowlist itself.</summary>
     public static string DeniedReason(string? verifiedId) => verifiedId is null
-        ? NdLoc.TA.Dl()
-        : NdLoc.TA.Dk() + RelayProtocol.FormatRemoteId(verifiedId) + NdLoc.TA.DL();
+        ? jc.rz.Dl()
+        : jc.rz.Dk() + RelayProtocol.FormatRemoteId(verifiedId) + jc.rz.DL();
 
     public static List<string> Parse(string text) =>
         text.Split(['\n', '\r', ',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

@@ -25,7 +25,7 @@ static class CallerVerification
         // Binds the request to this connection's channel.
         var response = await RequestAsync(relayServer, fingerprint, new RelayMessage
         {
-            Op = NdLoc.TA.hj(),
+            Op = jc.rz.hj(),
             Id = identity.Id,
             Key = identity.Key,
             Machine = identity.MachineTag,
@@ -33,7 +33,7 @@ static class CallerVerification
         }, cancellationToken);
         // Only a success op with a token of 1 to 64 characters counts. Any other reply, or no
         // reply, gives null.
-        return response?.Op == NdLoc.TA.hK() && response.Token is { Length: > 0 and <= 64 } token
+        return response?.Op == jc.rz.hK() && response.Token is { Length: > 0 and <= 64 } token
             ? token
             : null;
     }
@@ -51,9 +51,9 @@ static class CallerVerification
             return null;
 
         var response = await RequestAsync(relayServer, fingerprint,
-            new RelayMessage { Op = NdLoc.TA.hi(), Token = attestation },
+            new RelayMessage { Op = jc.rz.hi(), Token = attestation },
             cancellationToken);
-        if (response?.Op != NdLoc.TA.hJ()
+        if (response?.Op != jc.rz.hJ()
             || !RelayProtocol.IsValidRemoteId(response.Id)
             || response.Binding == null)
             return null;
@@ -83,7 +83,7 @@ static class CallerVerification
             cts.CancelAfter(Timeout);
             var (client, stream) = await RelayConnector.ConnectAsync(relayServer, fingerprint, cts.Token);
             using var _0 = client;
-            await using var _1 = stream;
+            using var _1 = stream;
             await RelayProtocol.SendAsync(stream, request, cts.Token);
             return await RelayProtocol.ReceiveAsync(stream, cts.Token);
         }

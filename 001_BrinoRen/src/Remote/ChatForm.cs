@@ -1,6 +1,7 @@
 using System.Drawing;
 using BrinoRen.Shared;
 using BrinoRen.UI;
+using Localization;
 
 namespace BrinoRen.Remote;
 
@@ -152,6 +153,9 @@ internal sealed class ChatForm : Form
             NativeMethods.ShowWindow(Handle, true);
         }
     }
+
+    /// <summary>Makes the input usable again when the window is brought back for a session.</summary>
+    public void RefreshEnabled() => _input.Enabled = _sendButton.Enabled = true;
 
     private async Task SendCurrentAsync()
     {

@@ -86,6 +86,12 @@ internal sealed class ChatSession
         return true;
     }
 
+    /// <summary>Same as <see cref="HandleIncoming"/>.</summary>
+    public bool Handle(ChannelMessage message) => HandleIncoming(message);
+
+    /// <summary>A line this side generates (e.g. "recording started"): sent to the peer and shown as mine.</summary>
+    public Task SendSystemLocalAsync(string text, CancellationToken cancellationToken) => SendMessageAsync(text, cancellationToken);
+
     private void AddLine(ChatLine line)
     {
         using (_gate.EnterScope())

@@ -54,8 +54,14 @@ internal sealed class ClipboardSync : IDisposable
     {
         LocalEnabled = enabled;
         // Only a lost connection is ignored; the local flag has already changed either way.
-        try { await _channel.SendAsync(MessageType.ClipboardState, new byte[] { (byte)(enabled ? 1 : 0) }); } catch (Exception ex) when (HostAgent.IsConnectionScopeException(ex)) { }
+        try { await _channel.SendAsync(MessageType.ClipboardState, new byte[] { (byte)(enabled ? 1 : 0) }, CancellationToken.None); } catch (Exception ex) when (HostAgent.IsConnectionScopeException(ex)) { }
     }
+
+    /// <summary>Same as <see cref="SetLocalAsync"/>.</summary>
+    public Task SetEnabled(bool enabled) => SetLocalAsync(enabled);
+
+    /// <summary>Same as <see cref="HandleMessage"/>.</summary>
+    public bool Handle(ChannelMessage message) => HandleMessage(message);
 
     public bool HandleMessage(ChannelMessage message)
     {
@@ -250,7 +256,7 @@ internal sealed class ClipboardSync : IDisposable
             // surfaced.
             _ = Task.Run(async () =>
             {
-                try { await _channel.SendAsync(type, body); }
+                try { await _channel.SendAsync(type, body, CancellationToken.None); }
                 catch (Exception ex) when (HostAgent.IsConnectionScopeException(ex)) { }
             });
         }
@@ -325,7 +331,8 @@ internal sealed class ClipboardSync : IDisposable
         public ClipboardWatcher()
         {
             // A message-only window: it is never shown but still gets clipboard notifications.
-            CreateHandle(new CreateParams { Parent = HWND_MESSAGE });
+            // Mono's X11 windows know no message-only parent and need a caption: a hidden top-level one there.
+            CreateHandle(new CreateParams { Parent = Type.GetType("Mono.Runtime") is null ? HWND_MESSAGE : IntPtr.Zero, Caption = "" });
             AddClipboardFormatListener(Handle);
         }
 

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using Localization;
 using SharpGen.Runtime;
+using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 
@@ -53,6 +54,66 @@ internal sealed class DesktopDuplicator : IDisposable
             CPUAccessFlags = CpuAccessFlags.Read,
             MiscFlags = ResourceOptionFlags.None
         });
+    }
+
+    /// <summary>
+    /// Duplicates the adapter output whose desktop rectangle is <paramref name="screenBounds"/>.
+    /// Null when Direct3D 11 or desktop duplication is unavailable (the caller then captures with
+    /// GDI) or no output covers exactly that rectangle.
+    /// </summary>
+    public static DesktopDuplicator? TryCreate(Rectangle screenBounds)
+    {
+        ID3D11Device? device = null;
+        ID3D11DeviceContext? context = null;
+        IDXGIOutput1? output = null;
+        IDXGIOutputDuplication? duplication = null;
+        try
+        {
+            if (D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, null,
+                    out device, out context).Failure)
+            {
+                return null;
+            }
+
+            using (var dxgiDevice = device.QueryInterface<IDXGIDevice>())
+            {
+                dxgiDevice.GetAdapter(out var adapter).CheckError();
+                using (adapter)
+                {
+                    // Outputs are numbered from 0 until EnumOutputs reports none left.
+                    for (uint index = 0; output is null && adapter.EnumOutputs(index, out var candidate).Success; index++)
+                    {
+                        using (candidate)
+                        {
+                            var area = candidate.Description.DesktopCoordinates;
+                            if (Rectangle.FromLTRB(area.Left, area.Top, area.Right, area.Bottom) == screenBounds)
+                            {
+                                output = candidate.QueryInterface<IDXGIOutput1>();
+                            }
+                        }
+                    }
+                }
+            }
+
+            if (output is null)
+            {
+                context.Dispose();
+                device.Dispose();
+                return null;
+            }
+
+            duplication = output.DuplicateOutput(device);
+            return new DesktopDuplicator(device, context, output, duplication, screenBounds.Width, screenBounds.Height);
+        }
+        catch (SharpGenException)
+        {
+            // Each object is released once; whatever was created before the failure goes here.
+            duplication?.Dispose();
+            output?.Dispose();
+            context?.Dispose();
+            device?.Dispose();
+            return null;
+        }
     }
 
     // Writes the latest desktop into `target` (the caller's reusable

@@ -1,5 +1,6 @@
 using System;
 using BrinoRen.Shared;
+using Localization;
 
 namespace BrinoRen.Remote;
 
@@ -54,6 +55,12 @@ internal static class HostKeyPinning
         // Ordinal comparison: any difference in the key string, including case, counts as Changed.
         return string.Equals(pinnedKey, auth.HostKey, StringComparison.Ordinal) ? HostKeyStatus.Trusted : HostKeyStatus.Changed;
     }
+
+    /// <summary>Same as <see cref="Evaluate"/>; a channel without a binding verifies nothing.</summary>
+    public static HostKeyStatus Classify(string? pinnedKey, AuthChallengeMessage auth, byte[]? binding) => Evaluate(pinnedKey, auth, binding ?? []);
+
+    /// <summary>Same as <see cref="DescribeForDialog"/>.</summary>
+    public static string Explain(HostKeyStatus status, string address, string? newKey, string? pinnedKey) => DescribeForDialog(status, address, newKey, pinnedKey);
 
     /// <summary>Dialog text for a status.</summary>
     public static string DescribeForDialog(HostKeyStatus status, string address, string? newKey, string? pinnedKey)

@@ -2,16 +2,6 @@ using BrinoRen.Shared;
 
 namespace BrinoRen.Remote;
 
-internal enum HostKeyStatus
-{
-    Trusted,
-    FirstUse,
-    NotSupported,
-    Changed,
-    Missing,
-    Invalid
-}
-
 /// <summary>
 /// Load returns a nullable string, so callers must handle a remote with nothing stored.
 /// </summary>

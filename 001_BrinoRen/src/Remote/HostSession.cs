@@ -22,15 +22,15 @@ internal interface IUnattendedVerifier
 }
 
 /// <summary>
-/// Check CanAskConsent before calling AskConsentAsync.
+/// Check CanAskConsent before calling AskConsent.
 /// </summary>
 internal interface IHostUi
 {
     bool CanAskConsent { get; }
-    Task<bool> AskConsentAsync(string remoteId, string fingerprint, string controllerLabel, bool hasNonTcpRoute);
-    void ShowNotice(bool loading, string message);
-    void PromptForSession(string mode, string transport, Action disconnect, HostSession index, bool vp8, bool hardware);
-    void ShowMessage(string text, string instruction, string reason);
+    Task<bool> AskConsent(string viewerName, string viewerId, string verificationCode, bool idVerified);
+    void SetOnlineStatus(bool online, string status);
+    void SessionEstablished(string viewerName, string viewerId, Action stop, HostSession session, bool unattended, bool resumed);
+    void SessionEnded(string viewerName, string viewerId, string result);
     string LocalUserName { get; }
 }
 
@@ -40,6 +40,7 @@ internal interface IHostUi
 internal enum RefineMode
 {
     None = 0,
+    Off = None,
     Jpeg = 1,
     Png = 2
 }

@@ -338,6 +338,9 @@ internal sealed class TileEncoder : IDisposable
         return ms.ToArray();
     }
 
+    /// <summary>Same as <see cref="Decode"/>.</summary>
+    public static (int width, int height, List<(Rectangle r, byte[] jpeg)> tiles) DecodeTiles(byte[] payload) => Decode(payload);
+
     /// <summary>Decode a tiled payload into its dimensions and the encoded image bytes of each tile.</summary>
     public static (int width, int height, List<(Rectangle r, byte[] jpeg)> tiles) Decode(byte[] payload)
     {

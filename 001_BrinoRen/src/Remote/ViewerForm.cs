@@ -162,8 +162,9 @@ internal sealed partial class ViewerForm : Form
         _hostKeys = hostKeys;
         _videoQuality = videoQuality;
         _relayFingerprint = relayFingerprint;
-        _password = savedPassword;
-        RememberPassword = savedPassword is not null;
+        // The store hands back "" for a machine without a saved password.
+        _password = string.IsNullOrEmpty(savedPassword) ? null : savedPassword;
+        RememberPassword = _password is not null;
         _recordingFolder = string.IsNullOrWhiteSpace(recordingFolder) ? SessionRecorder.DefaultFolder : recordingFolder;
         _clipboardEnabledByDefault = clipboardEnabledByDefault;
         _relayServer = relayServer;
@@ -460,7 +461,7 @@ internal sealed partial class ViewerForm : Form
     private void SetActualSize(bool on)
     {
         _actualSizeItem.Checked = on;
-        _canvas.StretchToFill = on;
+        _canvas.StretchToFill = !on;
         _transferLabel.Text = on ? UiText.ActualSizeOn : UiText.ActualSizeOff;
     }
 
@@ -850,7 +851,7 @@ internal sealed partial class ViewerForm : Form
                 return true;
             case HostKeyStatus.FirstUse:
                 // The first key seen for this id is stored and trusted without asking.
-                _hostKeys.Store(_targetId, challenge.HostKey);
+                _hostKeys.Save(_targetId, challenge.HostKey);
                 return true;
             // A signature that does not verify ends the session with no prompt, since there is
             // nothing the user could confirm.
@@ -879,7 +880,7 @@ internal sealed partial class ViewerForm : Form
         // the user refuses.
         if (status == HostKeyStatus.Changed)
         {
-            _hostKeys.Store(_targetId, challenge.HostKey);
+            _hostKeys.Save(_targetId, challenge.HostKey);
         }
         return true;
     }

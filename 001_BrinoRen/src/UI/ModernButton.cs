@@ -64,6 +64,9 @@ internal sealed class ModernButton : Control
         set;
     }
 
+    /// <summary>Draws the label in the bold body font.</summary>
+    public void Bold() => Font = Theme.BodyBold;
+
     /// <summary>
     ///     Fits the width to the text and the glyph, never narrower than the height.
     /// </summary>
@@ -117,11 +120,8 @@ internal sealed class ModernButton : Control
         RefitWidth();
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
-    {
-        base.OnDpiChangedAfterParent(e);
-        RefitWidth();
-    }
+    // Mono's WinForms has no OnDpiChangedAfterParent to override (no per-monitor DPI changes), so
+    // the width is refitted on handle creation and font changes only.
 
     /// <summary>
     ///     Fits the width again after a font or DPI change (<see cref="FitWidth" />), without shrinking the button.

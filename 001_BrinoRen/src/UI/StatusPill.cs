@@ -31,6 +31,9 @@ internal sealed class StatusPill : Control
         Invalidate();
     }
 
+    /// <summary>Same as <see cref="Set"/>.</summary>
+    public void SetOnline(bool online, string text) => Set(online, text);
+
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;

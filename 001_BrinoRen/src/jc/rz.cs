@@ -2311,4 +2311,328 @@ internal partial class rz
         // means starting at 12966, using slot 375 and making awm one element longer.
         return awm[374] ?? awn(374, 12965, 1);
     }
+
+
+    public static string df()
+    {
+        return awm[375] ?? awn(375, 12966, 28);
+    }
+
+
+    public static string dG()
+    {
+        return awm[376] ?? awn(376, 12994, 30);
+    }
+
+
+    public static string dg()
+    {
+        return awm[377] ?? awn(377, 13024, 7);
+    }
+
+
+    public static string dH()
+    {
+        return awm[378] ?? awn(378, 13031, 9);
+    }
+
+
+    public static string dh()
+    {
+        return awm[379] ?? awn(379, 13040, 9);
+    }
+
+
+    public static string dI()
+    {
+        return awm[380] ?? awn(380, 13049, 8);
+    }
+
+
+    public static string di()
+    {
+        return awm[381] ?? awn(381, 13057, 10);
+    }
+
+
+    public static string dJ()
+    {
+        return awm[382] ?? awn(382, 13067, 2);
+    }
+
+
+    public static string dj()
+    {
+        return awm[383] ?? awn(383, 13069, 14);
+    }
+
+
+    public static string dK()
+    {
+        return awm[384] ?? awn(384, 13083, 7);
+    }
+
+
+    public static string dk()
+    {
+        return awm[385] ?? awn(385, 13090, 7);
+    }
+
+
+    public static string dL()
+    {
+        return awm[386] ?? awn(386, 13097, 17);
+    }
+
+
+    public static string dl()
+    {
+        return awm[387] ?? awn(387, 13114, 7);
+    }
+
+
+    public static string dM()
+    {
+        return awm[388] ?? awn(388, 13121, 4);
+    }
+
+
+    public static string dm()
+    {
+        return awm[389] ?? awn(389, 13125, 8);
+    }
+
+
+    public static string dN()
+    {
+        return awm[390] ?? awn(390, 13133, 6);
+    }
+
+
+    public static string dn()
+    {
+        return awm[391] ?? awn(391, 13139, 4);
+    }
+
+
+    public static string dO()
+    {
+        return awm[392] ?? awn(392, 13143, 4);
+    }
+
+
+    public static string et()
+    {
+        return awm[393] ?? awn(393, 13147, 31);
+    }
+
+
+    public static string eU()
+    {
+        return awm[394] ?? awn(394, 13178, 33);
+    }
+
+
+    public static string fW()
+    {
+        return awm[395] ?? awn(395, 13211, 17);
+    }
+
+
+    public static string fw()
+    {
+        return awm[396] ?? awn(396, 13228, 12);
+    }
+
+
+    public static string fX()
+    {
+        return awm[397] ?? awn(397, 13240, 11);
+    }
+
+
+    public static string fx()
+    {
+        return awm[398] ?? awn(398, 13251, 23);
+    }
+
+
+    public static string fY()
+    {
+        return awm[399] ?? awn(399, 13274, 38);
+    }
+
+
+    public static string fy()
+    {
+        return awm[400] ?? awn(400, 13312, 16);
+    }
+
+
+    public static string fZ()
+    {
+        return awm[401] ?? awn(401, 13328, 21);
+    }
+
+
+    public static string fz()
+    {
+        return awm[402] ?? awn(402, 13349, 42);
+    }
+
+
+    public static string GA()
+    {
+        return awm[403] ?? awn(403, 13391, 19);
+    }
+
+
+    public static string Ga()
+    {
+        return awm[404] ?? awn(404, 13410, 24);
+    }
+
+
+    public static string GB()
+    {
+        return awm[405] ?? awn(405, 13434, 44);
+    }
+
+
+    public static string Gb()
+    {
+        return awm[406] ?? awn(406, 13478, 29);
+    }
+
+
+    public static string GC()
+    {
+        return awm[407] ?? awn(407, 13507, 21);
+    }
+
+
+    public static string Gc()
+    {
+        return awm[408] ?? awn(408, 13528, 46);
+    }
+
+
+    public static string GD()
+    {
+        return awm[409] ?? awn(409, 13574, 31);
+    }
+
+
+    public static string Gd()
+    {
+        return awm[410] ?? awn(410, 13605, 40);
+    }
+
+
+    public static string GE()
+    {
+        return awm[411] ?? awn(411, 13645, 22);
+    }
+
+
+    public static string Ge()
+    {
+        return awm[412] ?? awn(412, 13667, 25);
+    }
+
+
+    public static string GF()
+    {
+        return awm[413] ?? awn(413, 13692, 27);
+    }
+
+
+    public static string HS()
+    {
+        return awm[414] ?? awn(414, 13719, 41);
+    }
+
+
+    public static string Hs()
+    {
+        return awm[415] ?? awn(415, 13760, 5);
+    }
+
+
+    public static string HT()
+    {
+        return awm[416] ?? awn(416, 13765, 5);
+    }
+
+
+    public static string Ht()
+    {
+        return awm[417] ?? awn(417, 13770, 18);
+    }
+
+
+    public static string HU()
+    {
+        return awm[418] ?? awn(418, 13788, 86);
+    }
+
+
+    public static string Hu()
+    {
+        return awm[419] ?? awn(419, 13874, 63);
+    }
+
+
+    public static string HV()
+    {
+        return awm[420] ?? awn(420, 13937, 58);
+    }
+
+
+    public static string Hv()
+    {
+        return awm[421] ?? awn(421, 13995, 19);
+    }
+
+
+    public static string HW()
+    {
+        return awm[422] ?? awn(422, 14014, 32);
+    }
+
+
+    public static string Hw()
+    {
+        return awm[423] ?? awn(423, 14046, 21);
+    }
+
+
+    public static string HX()
+    {
+        return awm[424] ?? awn(424, 14067, 31);
+    }
+
+
+    public static string hi()
+    {
+        return awm[425] ?? awn(425, 14098, 9);
+    }
+
+
+    public static string hJ()
+    {
+        return awm[426] ?? awn(426, 14107, 10);
+    }
+
+
+    public static string hj()
+    {
+        return awm[427] ?? awn(427, 14117, 11);
+    }
+
+
+    public static string hK()
+    {
+        return awm[428] ?? awn(428, 14128, 9);
+    }
 }

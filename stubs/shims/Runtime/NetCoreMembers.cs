@@ -1,0 +1,29 @@
+// Stand-ins for .NET Core members that net48 lacks and Polyfill does not supply:
+// Environment.TickCount64, nint.Zero and StringSplitOptions.TrimEntries.
+using System.Diagnostics;
+
+namespace System;
+
+internal static class NetCoreMembers
+{
+    private static readonly Stopwatch Uptime = Stopwatch.StartNew();
+    private static readonly long StartTicks = Environment.TickCount;
+
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since a fixed start, never wrapping.</summary>
+        public static long TickCount64 => StartTicks + Uptime.ElapsedMilliseconds;
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => 0;
+    }
+
+    extension(StringSplitOptions)
+    {
+        /// <summary>net48's Split refuses any flag past RemoveEmptyEntries, so entries are not trimmed
+        /// here; the callers normalize or trim each entry themselves.</summary>
+        public static StringSplitOptions TrimEntries => StringSplitOptions.None;
+    }
+}
