@@ -209,6 +209,12 @@ internal sealed partial class ViewerForm
             // The host starts with the saved quality and learns whether clipboard sync is on.
             await channel.SendAsync(MessageType.SetVideoQuality, new[] { (byte)_videoQuality }, token);
             await channel.SendAsync(MessageType.ClipboardState, new[] { (byte)(clipboard.LocalEnabled ? 1 : 0) }, token);
+            // H.264 is asked for only where Media Foundation starts here to decode it.
+            if (MediaFoundationRuntime.Acquire())
+            {
+                MediaFoundationRuntime.Release();
+                await channel.SendAsync(MessageType.VideoCodecSupported, token);
+            }
             var receive = ReceiveLoopAsync(channel, transfers, sessionEnd.Token);
             var send = SendLoopAsync(channel, outgoing, sessionEnd.Token);
             var first = await Task.WhenAny(receive, send);
