@@ -254,7 +254,7 @@ internal class Form1 : Form, IHostUi
     /// </summary>
     private void WaitForShowSignal()
     {
-        using EventWaitHandle signal = new EventWaitHandle(false, EventResetMode.AutoReset, UnattendedNative.ControllerShowEventName);
+        using EventWaitHandle signal = new EventWaitHandle(false, EventResetMode.AutoReset, FormText.ShowWindowSignalName);
         // The event is auto-reset, so each Set releases exactly one pass of this loop. The loop
         // ends when the wait fails or the form has been disposed. This thread is a background
         // thread and is never joined.

@@ -13,7 +13,6 @@ public readonly struct Result : IEquatable<Result>
     public bool Success => Code >= 0;
     public bool Failure => Code < 0;
 
-    public static readonly Result Ok = new(0);
     public static readonly Result NoInterface = new(unchecked((int)0x80004002));
     public static readonly Result NotImplemented = new(unchecked((int)0x80004001));
 

@@ -58,8 +58,6 @@ namespace Vortice.DXGI
     {
         public static readonly Result WaitTimeout = new(unchecked((int)0x887A0027));
         public static readonly Result AccessLost = new(unchecked((int)0x887A0026));
-        public static readonly Result NotFound = new(unchecked((int)0x887A0002));
-        public static readonly Result Unsupported = new(unchecked((int)0x887A0004));
     }
 
     public struct OutputDescription

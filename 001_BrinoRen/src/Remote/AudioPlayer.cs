@@ -34,15 +34,16 @@ internal sealed class AudioPlayer : IDisposable
             BufferDuration = TimeSpan.FromMilliseconds(500),
             DiscardOnBufferOverflow = true
         };
-        _output = new WasapiOut(AudioClientShareMode.Shared, 60);
         try
         {
+            _output = new WasapiOut(AudioClientShareMode.Shared, 60);
             _output.Init(_buffer);
             _output.Play();
         }
         catch
         {
-            _output.Dispose();
+            _output?.Dispose();
+            _decoder.Dispose();
             throw;
         }
     }
@@ -63,5 +64,6 @@ internal sealed class AudioPlayer : IDisposable
     {
         try { _output.Stop(); } catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException) { }
         _output.Dispose();
+        _decoder.Dispose();
     }
 }

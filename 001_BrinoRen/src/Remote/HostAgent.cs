@@ -138,7 +138,7 @@ internal sealed class HostAgent : IDisposable
                         Key = _identity.GetIdentityToken(),
                         Machine = _identity.MachineTag,
                         Name = Environment.MachineName,
-                        Version = typeof(HostAgent).Assembly.GetName().Version?.ToString(),
+                        Version = AppUpdateChecker.CurrentVersion.ToString(),
                         Endpoints = DirectConnection.LocalEndpoints()
                     }, token);
                     RelayMessage? reply = await ReceiveWithinAsync(client, stream, RelayReplyTimeout, token);
@@ -397,7 +397,7 @@ internal sealed class HostAgent : IDisposable
                 Name = Environment.MachineName,
                 Id = _identity.RemoteId,
                 UserName = _ui.LocalUserName,
-                Version = typeof(HostAgent).Assembly.GetName().Version?.ToString()
+                Version = AppUpdateChecker.CurrentVersion.ToString()
             }), admission.Token);
             closeOnAdmission.Dispose();
             var session = new HostSession(channel, _sessionOptions(), _desktop);

@@ -33,6 +33,7 @@ internal sealed class HostSession
     /// <summary>The frame loop takes the slot for each frame it sends; the viewer's FrameAck gives it back.</summary>
     private readonly SemaphoreSlim _frameSlot = new(1, 1);
     private readonly object _gate = new();
+    private readonly object _audioGate = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private AudioStreamer? _audio;
     private int _screenIndex;
@@ -282,7 +283,7 @@ internal sealed class HostSession
                     {
                         await RunMaintenanceAsync(message);
                     }
-                    catch (Exception ex) when (HostAgent.IsConnectionScopeException(ex) || ex is System.Text.Json.JsonException)
+                    catch (Exception ex) when (HostAgent.IsConnectionScopeException(ex))
                     {
                     }
                 });
@@ -554,43 +555,45 @@ internal sealed class HostSession
 
     private void StartAudio()
     {
-        var audio = new AudioStreamer();
-        lock (_gate)
+        // Start and stop are serialized, so a stop (or the teardown, which cancels _sends first)
+        // that arrives while the device opens still ends this capture.
+        lock (_audioGate)
         {
-            if (_audio is not null)
+            if (_audio is not null || _sends.IsCancellationRequested)
             {
                 return;
             }
+
+            var audio = new AudioStreamer();
+            audio.PacketReady += packet =>
+            {
+                // Runs on the capture thread: sending in order keeps the packets in order.
+                try
+                {
+                    SendAsync(MessageType.AudioData, packet).GetAwaiter().GetResult();
+                }
+                catch (Exception ex) when (HostAgent.IsConnectionScopeException(ex))
+                {
+                }
+            };
+            audio.Start();
+            if (!audio.IsRunning)
+            {
+                audio.Dispose();
+                Post(MessageType.Notice, MessageCodec.EncodeText("Sound is unavailable on the remote computer."));
+                return;
+            }
+
+            audio.StatusChanged += text => Post(MessageType.Notice, MessageCodec.EncodeText(text));
             _audio = audio;
         }
-
-        audio.PacketReady += packet =>
-        {
-            // Runs on the capture thread: sending in order keeps the packets in order.
-            try
-            {
-                SendAsync(MessageType.AudioData, packet).GetAwaiter().GetResult();
-            }
-            catch (Exception ex) when (HostAgent.IsConnectionScopeException(ex))
-            {
-            }
-        };
-        audio.Start();
-        if (!audio.IsRunning)
-        {
-            StopAudio();
-            Post(MessageType.Notice, MessageCodec.EncodeText("Sound is unavailable on the remote computer."));
-            return;
-        }
-
-        audio.StatusChanged += text => Post(MessageType.Notice, MessageCodec.EncodeText(text));
         Post(MessageType.AudioFormat, MessageCodec.EncodeSize(AudioStreamer.SampleRate, AudioStreamer.Channels));
     }
 
     private void StopAudio()
     {
         AudioStreamer? audio;
-        lock (_gate)
+        lock (_audioGate)
         {
             audio = _audio;
             _audio = null;

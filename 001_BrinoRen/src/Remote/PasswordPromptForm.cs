@@ -12,24 +12,30 @@ internal sealed class PasswordPromptForm : Form
     {
         _passwordTextBox = new TextBox { Width = 280, UseSystemPasswordChar = true };
         _rememberCheckBox = new CheckBox { Text = "Remember this password", AutoSize = true, Checked = remember, Margin = new Padding(0, 8, 0, 0) };
-        AutoScaleDimensions = new SizeF(96f, 96f);
-        AutoScaleMode = AutoScaleMode.Dpi;
-        Text = "Password for " + targetName;
-        FormBorderStyle = FormBorderStyle.FixedDialog; StartPosition = FormStartPosition.CenterParent;
-        MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false; AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        BuildDialog(this, "Password for " + targetName, "Connect",
+            new Label { Text = message, AutoSize = true, MaximumSize = new Size(360, 0), Margin = new Padding(0, 0, 0, 10) },
+            _passwordTextBox, _rememberCheckBox);
+    }
+
+    /// <summary>Lays out a small modal dialog: the controls top-down, then the OK and Cancel buttons.</summary>
+    internal static void BuildDialog(Form form, string title, string okText, params Control[] fields)
+    {
+        form.AutoScaleDimensions = new SizeF(96f, 96f);
+        form.AutoScaleMode = AutoScaleMode.Dpi;
+        form.Text = title;
+        form.FormBorderStyle = FormBorderStyle.FixedDialog; form.StartPosition = FormStartPosition.CenterParent;
+        form.MinimizeBox = false; form.MaximizeBox = false; form.ShowInTaskbar = false; form.AutoSize = true;
+        form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
         FlowLayoutPanel layout = new() { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(20) };
-        layout.Controls.Add(new Label { Text = message, AutoSize = true, MaximumSize = new Size(360, 0), Margin = new Padding(0, 0, 0, 10) });
-        layout.Controls.Add(_passwordTextBox);
-        layout.Controls.Add(_rememberCheckBox);
+        layout.Controls.AddRange(fields);
         FlowLayoutPanel buttons = new() { AutoSize = true, Margin = new Padding(0, 14, 0, 0) };
-        Button ok = new() { Text = "Connect", AutoSize = true, MinimumSize = new Size(90, 30), DialogResult = DialogResult.OK };
+        Button ok = new() { Text = okText, AutoSize = true, MinimumSize = new Size(90, 30), DialogResult = DialogResult.OK };
         Button cancel = new() { Text = "Cancel", AutoSize = true, MinimumSize = new Size(90, 30), DialogResult = DialogResult.Cancel };
         buttons.Controls.AddRange(new Control[] { ok, cancel });
         layout.Controls.Add(buttons);
-        Controls.Add(layout);
-        AcceptButton = ok; CancelButton = cancel;
-        Theme.Apply(this);
+        form.Controls.Add(layout);
+        form.AcceptButton = ok; form.CancelButton = cancel;
+        Theme.Apply(form);
     }
 
     public string Password => _passwordTextBox.Text;

@@ -130,10 +130,10 @@ internal sealed class RecordingPlayerForm : Form
                 }
                 case MessageType.Frame:
                 {
-                    using var image = ScreenStreamer.Decode(body);
+                    var image = ScreenStreamer.Decode(body);
                     if (image is null) break;
                     _frame?.Dispose();
-                    _frame = new Bitmap(image);
+                    _frame = image;
                     break;
                 }
                 case MessageType.FrameTiles:

@@ -30,7 +30,7 @@ internal static class ScreenStreamer
 
     /// <summary>An image from encoded bytes (JPEG, PNG, BMP), independent of the bytes; null when
     /// they are not an image.</summary>
-    public static Image? Decode(byte[] body)
+    public static Bitmap? Decode(byte[] body)
     {
         if (body.Length == 0) return null;
         try

@@ -6,13 +6,10 @@ namespace System;
 
 internal static class NetCoreMembers
 {
-    private static readonly Stopwatch Uptime = Stopwatch.StartNew();
-    private static readonly long StartTicks = Environment.TickCount;
-
     extension(Environment)
     {
-        /// <summary>Milliseconds since a fixed start, never wrapping.</summary>
-        public static long TickCount64 => StartTicks + Uptime.ElapsedMilliseconds;
+        /// <summary>Milliseconds from the system's monotonic clock, never wrapping.</summary>
+        public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
     }
 
     extension(nint)
