@@ -161,13 +161,9 @@ public sealed class FileTransferTests : IDisposable
 
     private async Task<(SecureChannel Viewer, SecureChannel Host)> ChannelsAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var client = Own(new TcpClient());
-        var accept = listener.AcceptTcpClientAsync();
-        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var server = Own(await accept);
-        listener.Stop();
+        var (client, server) = await Loopback.ConnectAsync();
+        Own(client);
+        Own(server);
         var hostTask = SecureChannel.EstablishAsync(server.GetStream(), isHost: true, _ct);
         var viewer = Own(await SecureChannel.EstablishAsync(client.GetStream(), isHost: false, _ct));
         return (viewer, Own(await hostTask));

@@ -128,22 +128,10 @@ public sealed class HostSessionTests : IDisposable
 
     private async Task<(Stream, Stream)> PairAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try
-        {
-            var client = new TcpClient();
-            var accept = listener.AcceptTcpClientAsync();
-            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            var server = await accept;
-            _owned.Add(client);
-            _owned.Add(server);
-            return (client.GetStream(), server.GetStream());
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        var (client, server) = await Loopback.ConnectAsync();
+        _owned.Add(client);
+        _owned.Add(server);
+        return (client.GetStream(), server.GetStream());
     }
 
     public void Dispose() => _owned.ForEach(item => item.Dispose());

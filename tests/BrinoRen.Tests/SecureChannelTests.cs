@@ -61,22 +61,10 @@ public sealed class SecureChannelTests : IDisposable
 
     private async Task<(Stream, Stream)> PairAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try
-        {
-            var client = new TcpClient();
-            _clients.Add(client);
-            var accept = listener.AcceptTcpClientAsync();
-            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            var server = await accept;
-            _clients.Add(server);
-            return (client.GetStream(), server.GetStream());
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        var (client, server) = await Loopback.ConnectAsync();
+        _clients.Add(client);
+        _clients.Add(server);
+        return (client.GetStream(), server.GetStream());
     }
 
     public void Dispose() => _clients.ForEach(client => client.Dispose());
