@@ -147,6 +147,16 @@ public sealed class UnattendedTests : IDisposable
     }
 
     [Fact]
+    public void SetupWindowCancelClosesIt()
+    {
+        // The setup command shows the window without a modal loop, as Application.Run does.
+        using var form = new UnattendedSetupForm(null);
+        form.Show();
+        ((System.Windows.Forms.Button)form.CancelButton).PerformClick();
+        Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
     public void CommandsExitCodes()
     {
         Assert.Equal(0, Run(UnattendedNative.DismissLegacyCommand));

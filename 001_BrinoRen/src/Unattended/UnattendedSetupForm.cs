@@ -60,6 +60,7 @@ internal sealed class UnattendedSetupForm : Form
         var save = new Button { Text = "Save", AutoSize = true };
         var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
         save.Click += (_, _) => SaveAndClose();
+        cancel.Click += (_, _) => Close();
         AcceptButton = save;
         CancelButton = cancel;
 
