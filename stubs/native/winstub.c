@@ -5,7 +5,8 @@
  * 001_BrinoRen/BrinoRen.exe.config routes those DLL names here under Mono. Each function does the
  * plainest thing its caller needs:
  *  - SendInput records every injected event as one line in the file named by BRINOREN_INPUT_LOG
- *    (default $HOME/brinoren-input.log) and reports them all injected;
+ *    (default $HOME/brinoren-input.log) and reports them all injected (unattended.c logs SendSAS,
+ *    BlockInput and ExitWindowsEx there too);
  *  - MFStartup and D3D11CreateDevice fail, so the program takes its own fallbacks (tiles over GDI);
  *  - the window calls succeed without doing anything (there are no Win32 windows here).
  * Symbols another stand-in file may also export are weak, so the files link together.
@@ -32,7 +33,8 @@ static const struct { uint32_t flag; const char *name; } mouse_flags[] = {
     { 0x4000, "virtualdesk" }, { 0x8000, "absolute" },
 };
 
-static FILE *open_input_log(void)
+/* The input log, opened for appending; unattended.c writes its calls there too. */
+FILE *open_input_log(void)
 {
     const char *path = getenv("BRINOREN_INPUT_LOG");
     char fallback[4096];

@@ -31,7 +31,18 @@ internal sealed class AgentContext : ApplicationContext, IHostUi
         }
 
         _agent = new HostAgent(new MachineHostIdentity(config, remoteKey), this, null, null, FormText.HostCommandPipe,
-            () => new HostSessionOptions { Ui = _invoker, RelayServer = config.RelayServer, RelayFingerprint = config.RelayFingerprint },
+            () => new HostSessionOptions
+            {
+                Ui = _invoker, RelayServer = config.RelayServer, RelayFingerprint = config.RelayFingerprint,
+                // As SYSTEM in the user's session, the agent can do what the window cannot.
+                SendSas = () =>
+                {
+                    UnattendedNative.SendSAS(false);
+                    return true;
+                },
+                BlockInput = UnattendedNative.BlockInput,
+                Reboot = UnattendedNative.Restart
+            },
             true, () => MachineConfig.GetCallerPolicy(MachineConfig.Load()) ?? CallerPolicy.Everyone);
     }
 

@@ -7,7 +7,7 @@ namespace BrinoRen.Unattended;
 
 /// <summary>
 /// The program's command names, the named objects shared between the service, the agent and the
-/// window, and the Windows calls the unattended mode needs (kernel32, wtsapi32, shell32, user32, advapi32).
+/// window, and the Windows calls the unattended mode needs (kernel32, wtsapi32, shell32, user32, advapi32, sas).
 /// </summary>
 internal static class UnattendedNative
 {
@@ -131,6 +131,44 @@ internal static class UnattendedNative
         }
     }
 
+    /// <summary>
+    /// Restarts the computer: enables the shutdown privilege on this process's token (the agent's
+    /// SYSTEM token holds it), then asks Windows to reboot. False when either step fails.
+    /// </summary>
+    public static bool Restart()
+    {
+        if (!OpenProcessToken(GetCurrentProcess(), TokenAdjustPrivileges | TokenQuery, out IntPtr token))
+        {
+            return false;
+        }
+
+        try
+        {
+            var privileges = new TokenPrivileges { PrivilegeCount = 1, Attributes = SePrivilegeEnabled };
+            return LookupPrivilegeValue(null, "SeShutdownPrivilege", out privileges.Luid)
+                && AdjustTokenPrivileges(token, false, ref privileges, 0, IntPtr.Zero, IntPtr.Zero)
+                && ExitWindowsEx(EwxReboot, ShutdownReasonPlanned);
+        }
+        finally
+        {
+            CloseHandle(token);
+        }
+    }
+
+    private const uint TokenAdjustPrivileges = 0x0020;
+    private const uint TokenQuery = 0x0008;
+    private const uint SePrivilegeEnabled = 0x00000002;
+    private const uint EwxReboot = 0x00000002;
+    private const uint ShutdownReasonPlanned = 0x80000000; // SHTDN_REASON_FLAG_PLANNED, major and minor "other"
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    private struct TokenPrivileges
+    {
+        public uint PrivilegeCount;
+        public long Luid;
+        public uint Attributes;
+    }
+
     private const uint TokenAccessForAgent = 0x0002 | 0x0008 | 0x0001 | 0x0100 | 0x0080; // duplicate, query, assign primary, adjust session id, adjust default
     private const uint MaximumAllowed = 0x02000000;
     private const int SecurityImpersonation = 2;
@@ -176,6 +214,18 @@ internal static class UnattendedNative
     private static extern bool CreateProcessAsUser(IntPtr token, string? application, StringBuilder commandLine, IntPtr processAttributes, IntPtr threadAttributes,
         bool inheritHandles, uint creationFlags, IntPtr environment, string? currentDirectory, ref StartupInfo startupInfo, out ProcessInformation processInformation);
 
+    [DllImport("advapi32.dll", EntryPoint = "LookupPrivilegeValueW", CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool LookupPrivilegeValue(string? systemName, string name, out long luid);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool AdjustTokenPrivileges(IntPtr token, bool disableAll, ref TokenPrivileges newState, int length, IntPtr previousState, IntPtr returnLength);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool ExitWindowsEx(uint flags, uint reason);
+
     private const int WTSConnectState = 8;
     private const int WTSActive = 0;
 
@@ -203,6 +253,15 @@ internal static class UnattendedNative
 
     [DllImport("shell32.dll")]
     public static extern int SHGetKnownFolderPath(in Guid folderId, uint flags, IntPtr token, out IntPtr path);
+
+    /// <summary>Sends Ctrl+Alt+Del into the session (asUser false: as a service or SYSTEM).</summary>
+    [DllImport("sas.dll")]
+    public static extern void SendSAS([MarshalAs(UnmanagedType.Bool)] bool asUser);
+
+    /// <summary>Blocks (true) or unblocks the keyboard and mouse; only the blocking thread can unblock.</summary>
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool BlockInput([MarshalAs(UnmanagedType.Bool)] bool block);
 
     /// <summary>Lets the process given (-1 = any) take the foreground, so a running window can come forward.</summary>
     [DllImport("user32.dll", EntryPoint = "AllowSetForegroundWindow")]
