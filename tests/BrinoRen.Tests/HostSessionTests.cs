@@ -84,10 +84,35 @@ public sealed class HostSessionTests : IDisposable
         Assert.Null(ui.ConsentAsked);
     }
 
-    /// <summary>Starts HostAgent on one end of a loopback link and plays the viewer's first steps on the other.</summary>
-    private async Task<(SecureChannel Viewer, Task Serving)> ConnectAsync(TestUi ui, CallerPolicy policy)
+    [Fact]
+    public async Task MaintenanceRequestsRunTheHostsCallbacksAndReportSuccess()
     {
-        var agent = new HostAgent(new TestIdentity(), ui, new NoUnattended(), null, "test", () => new HostSessionOptions(), false, () => policy);
+        var calls = new List<string>();
+        var options = new HostSessionOptions
+        {
+            SendSas = () => { calls.Add("sas"); return true; },
+            BlockInput = block => { calls.Add("block " + block); return true; },
+            Reboot = () => { calls.Add("reboot"); return true; }
+        };
+        var (viewer, _) = await ConnectAsync(new TestUi(consent: true), CallerPolicy.Everyone, options);
+        await ExpectAsync(viewer, MessageType.Accept);
+
+        await viewer.SendAsync(MessageType.SendSas, _ct);
+        Assert.Equal("Ctrl+Alt+Del was sent.", MessageCodec.DecodeText(await ExpectAsync(viewer, MessageType.Notice)));
+        await viewer.SendAsync(MessageType.BlockInput, new byte[] { 1 }, _ct);
+        Assert.Equal("The remote computer's mouse and keyboard are blocked.", MessageCodec.DecodeText(await ExpectAsync(viewer, MessageType.Notice)));
+        await viewer.SendAsync(MessageType.BlockInput, new byte[] { 0 }, _ct);
+        Assert.Equal("The remote computer's mouse and keyboard are unblocked.", MessageCodec.DecodeText(await ExpectAsync(viewer, MessageType.Notice)));
+        await viewer.SendAsync(MessageType.Reboot, _ct);
+        Assert.Equal("The remote computer is restarting.", MessageCodec.DecodeText(await ExpectAsync(viewer, MessageType.Notice)));
+        await ExpectAsync(viewer, MessageType.HostRestarting);
+        Assert.Equal(["sas", "block True", "block False", "reboot"], calls);
+    }
+
+    /// <summary>Starts HostAgent on one end of a loopback link and plays the viewer's first steps on the other.</summary>
+    private async Task<(SecureChannel Viewer, Task Serving)> ConnectAsync(TestUi ui, CallerPolicy policy, HostSessionOptions? options = null)
+    {
+        var agent = new HostAgent(new TestIdentity(), ui, new NoUnattended(), null, "test", () => options ?? new HostSessionOptions(), false, () => policy);
         _owned.Add(agent);
         var (viewerEnd, hostEnd) = await PairAsync();
         // As HostAgent's own callers do, the link closes when the host is done with it; the test's
