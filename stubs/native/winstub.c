@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows functions the program's own interop classes call in user32, mfplat and
- * d3d11 (NativeMethods, ClipboardSync, MediaFoundation, the Vortice stand-in). Built with the other
+ * d3d11 (NativeMethods, MediaFoundation, the Vortice stand-in). Built with the other
  * files here into libwinstub.so (gcc -shared -fPIC over every .c file in stubs/native); the dllmap in
  * 001_BrinoRen/BrinoRen.exe.config routes those DLL names here under Mono. Each function does the
  * plainest thing its caller needs:
@@ -80,10 +80,6 @@ WEAK int32_t SetWindowPos(void *hwnd, void *after, int32_t x, int32_t y, int32_t
     (void)hwnd; (void)after; (void)x; (void)y; (void)cx; (void)cy; (void)flags;
     return 1;
 }
-
-WEAK int32_t AddClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
-
-WEAK int32_t RemoveClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
 
 /* No window is found under any point; callers fall back to the Desktop folder. */
 WEAK void *WindowFromPoint(POINT point) { (void)point; return 0; }
