@@ -37,7 +37,8 @@ internal sealed class AudioPlayer : IDisposable
         try
         {
             _output = new WasapiOut(AudioClientShareMode.Shared, 60);
-            _output.Init(_buffer);
+            // Played as 32-bit float, the shared mode's mix format, so no PCM conversion is asked of the device.
+            _output.Init(_buffer.ToSampleProvider().ToWaveProvider());
             _output.Play();
         }
         catch
