@@ -1,8 +1,10 @@
+using System.ComponentModel;
 using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
 using BrinoRen.Remote;
 using BrinoRen.Shared;
+using BrinoRen.Unattended;
 using Xunit;
 
 namespace BrinoRen.Tests;
@@ -107,6 +109,18 @@ public sealed class HostSessionTests : IDisposable
         Assert.Equal("The remote computer is restarting.", MessageCodec.DecodeText(await ExpectAsync(viewer, MessageType.Notice)));
         await ExpectAsync(viewer, MessageType.HostRestarting);
         Assert.Equal(["sas", "block True", "block False", "reboot"], calls);
+    }
+
+    [Fact]
+    public async Task RestartAsAdministratorWithAnUnknownUserIsRefusedWithTheLogonsError()
+    {
+        var options = new HostSessionOptions { ElevateWithCredentials = Elevation.TryCreate };
+        var (viewer, _) = await ConnectAsync(new TestUi(consent: true), CallerPolicy.Everyone, options);
+        await ExpectAsync(viewer, MessageType.Accept);
+
+        await viewer.SendAsync(MessageType.ElevateWithCredentials,
+            MessageCodec.EncodeJson(new CredentialsMessage { User = "brinoren-no-such-user", Password = "Secret-123" }), _ct);
+        Assert.Equal(new Win32Exception(1326).Message, MessageCodec.DecodeText(await ExpectAsync(viewer, MessageType.Notice)));
     }
 
     /// <summary>Starts HostAgent on one end of a loopback link and plays the viewer's first steps on the other.</summary>
