@@ -23,6 +23,8 @@
 #include <string.h>
 #include <time.h>
 
+#define WEAK __attribute__((weak))
+
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 
 /* mmreg.h */
@@ -431,7 +433,7 @@ static void *const enumerator_vtbl[] = {
 static object enumerator = { enumerator_vtbl, &IID_IMMDeviceEnumerator, 0 };
 
 /* ole32 */
-int32_t CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const GUID *iid, void **out)
+WEAK int32_t CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const GUID *iid, void **out)
 {
     (void)context;
     if (!out) return E_POINTER;
