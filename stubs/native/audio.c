@@ -25,6 +25,8 @@
 
 #define WEAK __attribute__((weak))
 
+FILE *open_named_file(const char *variable, const char *home_name, const char *mode); /* winstub.c */
+
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 
 /* mmreg.h */
@@ -134,21 +136,9 @@ static uint32_t captured_pending(client *c, uint32_t *flags)
     return (uint32_t)(now - c->done_frames);
 }
 
-static char *file_from(const char *variable, const char *fallback, char *path, size_t size)
-{
-    const char *value = getenv(variable);
-    if (value && *value) return (char *)value;
-    if (!fallback) return 0;
-    const char *home = getenv("HOME");
-    snprintf(path, size, "%s/%s", home && *home ? home : ".", fallback);
-    return path;
-}
-
 static void load_source(client *c)
 {
-    char path[4096];
-    const char *name = file_from("BRINOREN_AUDIO_SOURCE", 0, path, sizeof path);
-    FILE *file = name ? fopen(name, "rb") : 0;
+    FILE *file = open_named_file("BRINOREN_AUDIO_SOURCE", 0, "rb");
     if (!file) return;
     if (fseek(file, 0, SEEK_END) == 0) {
         long size = ftell(file);
@@ -358,10 +348,9 @@ static int32_t render_get_buffer(object *self, uint32_t frames, uint8_t **data)
 static int32_t render_release_buffer(object *self, uint32_t frames, uint32_t flags)
 {
     client *c = self->owner;
-    char path[4096];
     if (frames > c->buffer_frames) return (int32_t)0x80070057;
     if (flags & BUFFER_SILENT) memset(c->buffer, 0, (size_t)frames * FRAME_BYTES);
-    FILE *log = fopen(file_from("BRINOREN_AUDIO_LOG", "brinoren-audio.raw", path, sizeof path), "ab");
+    FILE *log = open_named_file("BRINOREN_AUDIO_LOG", "brinoren-audio.raw", "ab");
     if (log) {
         fwrite(c->buffer, FRAME_BYTES, frames, log);
         fclose(log);

@@ -33,18 +33,23 @@ static const struct { uint32_t flag; const char *name; } mouse_flags[] = {
     { 0x4000, "virtualdesk" }, { 0x8000, "absolute" },
 };
 
-/* The input log, opened for appending; unattended.c writes its calls there too. */
-FILE *open_input_log(void)
+/* The file an environment variable names, else home_name in $HOME (none when home_name is NULL);
+ * audio.c opens its files here too. */
+FILE *open_named_file(const char *variable, const char *home_name, const char *mode)
 {
-    const char *path = getenv("BRINOREN_INPUT_LOG");
+    const char *path = getenv(variable);
     char fallback[4096];
     if (!path || !*path) {
+        if (!home_name) return 0;
         const char *home = getenv("HOME");
-        snprintf(fallback, sizeof fallback, "%s/brinoren-input.log", home && *home ? home : ".");
+        snprintf(fallback, sizeof fallback, "%s/%s", home && *home ? home : ".", home_name);
         path = fallback;
     }
-    return fopen(path, "a");
+    return fopen(path, mode);
 }
+
+/* The input log, opened for appending; unattended.c writes its calls there too. */
+FILE *open_input_log(void) { return open_named_file("BRINOREN_INPUT_LOG", "brinoren-input.log", "a"); }
 
 /* One line per event, e.g. "mouse move absolute virtualdesk dx=32768 dy=16384 data=0"
  * or "key vk=0x41 scan=0 down". Absolute coordinates are Windows' 0..65535 over the virtual desktop. */
