@@ -75,9 +75,7 @@ internal static class AppUpdateUi
         {
         try
             {
-            using (Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true }))
-                {
-                }
+            BrinoRen.Unattended.AppMode.StartBrowser(url.AbsoluteUri);
             }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
             {

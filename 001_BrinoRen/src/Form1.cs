@@ -1948,7 +1948,7 @@ internal class Form1 : Form, IHostUi
 
         try
         {
-            using Process? process = Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true });
+            AppMode.StartBrowser(url.AbsoluteUri);
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
