@@ -535,9 +535,10 @@ internal sealed class LocalStore : IHostIdentity, IHostKeyStore
     /// <summary>
     /// The TOFU fingerprint this build ships, so the very first connection to the
     /// stock relay is already checked instead of trusted first. Empty when the
-    /// build does not set one.
+    /// build does not set one. Kept as the build gives it, so that a mistyped one makes the
+    /// connection refuse the relay instead of falling back to plain TCP.
     /// </summary>
-    public static string DefaultRelayFingerprint { get; } = RelayConnector.NormalizeFingerprint(Deployment("BrinoRenRelayFingerprint"));
+    public static string DefaultRelayFingerprint { get; } = Deployment("BrinoRenRelayFingerprint")?.Trim() ?? "";
 
     /// <summary>
     /// The license key this build presents, normalized. Empty for an ordinary install.

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -33,9 +34,11 @@ public static class RelayConnector
         TcpClient client, string host, string fingerprint, CancellationToken cancellationToken)
     {
         var network = client.GetStream();
-        // Without a valid 64-hex fingerprint the plain TCP stream is returned and no TLS is set
-        // up.
+        // Without a fingerprint (a relay of the user's own) the plain TCP stream is returned and no
+        // TLS is set up; one that is given but is not 64 hex digits refuses the relay instead.
         var expected = NormalizeFingerprint(fingerprint);
+        if (expected.Length == 0 && !string.IsNullOrWhiteSpace(fingerprint))
+            throw new AuthenticationException("Impronta del server relay non valida.");
         if (expected.Length == 0)
             return network;
 

@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Text;
 using BrinoRen.Relay;
 using BrinoRen.Remote;
@@ -63,6 +64,10 @@ public sealed class RelayTests : IDisposable
         host.Dispose();
         Assert.Null(await Framing.ReadFrameAsync(viewer, _ct));
     }
+
+    [Fact]
+    public async Task MistypedRelayFingerprintRefusesTheRelayInsteadOfPlainTcp() =>
+        await Assert.ThrowsAsync<AuthenticationException>(() => RelayConnector.ConnectAsync(_address, "ABCD 1234", _ct));
 
     [Fact]
     public async Task OfflineTargetAndDuplicateIdAreRefused()
