@@ -68,7 +68,8 @@ internal static class CrashLog
                 File.Move(_path, _path + jc.rz.ab(), overwrite: true);
                 }
 
-            int session = Process.GetCurrentProcess().SessionId;
+            using var self = Process.GetCurrentProcess();
+            int session = self.SessionId;
             string entry = $"{DateTime.Now:O}  session={session}  user={Environment.UserName}  v={typeof(CrashLog).Assembly.GetName().Version}  {source}"
                          + (exception == null ? jc.rz.e() : $"{Environment.NewLine}{exception}")
                          + Environment.NewLine;

@@ -180,6 +180,7 @@ namespace Vortice.Direct3D11
 
     public class ID3D11Texture2D : ID3D11Resource
     {
+        public Texture2DDescription Description => throw new SharpGenException(Result.NotImplemented);
     }
 
     public class ID3D11Device : ComObject

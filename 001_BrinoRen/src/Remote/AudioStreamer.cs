@@ -111,6 +111,9 @@ sealed class AudioStreamer : IDisposable
         using var enumerator = new MMDeviceEnumerator();
         var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
         var capture = new WasapiLoopbackCapture(device);
+        // Stored at once, so that CloseCapture disposes it when the setup below or StartRecording
+        // fails.
+        _capture = capture;
         // Without a reader the buffer holds up to two seconds and then drops new data instead of
         // growing. ReadFully false lets a read return zero rather than padding with silence.
         var buffered = new BufferedWaveProvider(capture.WaveFormat)
@@ -140,7 +143,6 @@ sealed class AudioStreamer : IDisposable
         // is not lost.
         _captureFailed = false;
         capture.StartRecording();
-        _capture = capture;
         _pipeline = provider;
         _deviceId = device.ID;
     }
@@ -167,8 +169,9 @@ sealed class AudioStreamer : IDisposable
         try
         {
             using var enumerator = new MMDeviceEnumerator();
-            return enumerator.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)
-                ? enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).ID : null;
+            if (!enumerator.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)) return null;
+            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            return device.ID;
         }
         catch (Exception) { return null; }
     }
@@ -189,8 +192,8 @@ sealed class AudioStreamer : IDisposable
         catch (Exception devEx)
         {
             CrashLog.Write(jc.rz.Di(), devEx);
-            // OpenCapture assigns its fields only after recording starts, so this leaves the
-            // fields null after a partial open.
+            // OpenCapture stores the capture before it starts recording, so this disposes the one
+            // a partial open made and leaves the fields null.
             CloseCapture();
         }
     }

@@ -22,6 +22,8 @@ internal sealed class ChatForm : Form
     private readonly ChatSession _chat;
     private readonly string _remoteName;
     private readonly RichTextBox _transcript;
+    /// <summary>The heading font of every line, made once instead of once per line.</summary>
+    private Font? _boldFont;
     private readonly TextBox _input;
     private readonly Button _sendButton;
 
@@ -131,6 +133,7 @@ internal sealed class ChatForm : Form
     {
         // Without this the session would keep raising into, and holding on to, a closed form.
         _chat.LineAdded -= OnLineAdded;
+        _boldFont?.Dispose();
         base.OnFormClosed(e);
     }
 
@@ -176,7 +179,9 @@ internal sealed class ChatForm : Form
         }
         catch (Exception exception) when (HostAgent.IsExpectedConnectionFailure(exception))
         {
-            // The connection is gone: tell the operator and give the text back.
+            // The connection is gone: tell the operator and give the text back, unless the form was
+            // closed while the send was pending.
+            if (IsDisposed) return;
             AppendBroken(Strings.ChatNoLongerDelivered);
             // Restores the untrimmed original text.
             _input.Text = text;
@@ -217,7 +222,7 @@ internal sealed class ChatForm : Form
         // next.
         _transcript.SelectionStart = _transcript.TextLength;
         _transcript.SelectionColor = line.IsMine ? MineColor : TheirsColor;
-        _transcript.SelectionFont = new Font(_transcript.Font, FontStyle.Bold);
+        _transcript.SelectionFont = _boldFont ??= new Font(_transcript.Font, FontStyle.Bold);
         // "t" is the culture's short time, e.g. "14:05" or "2:05 PM".
         _transcript.AppendText($"{(line.IsMine ? Strings.ChatYou : _remoteName)} · {line.Time:t}\n");
         _transcript.SelectionColor = Theme.Text;

@@ -150,8 +150,14 @@ internal sealed class DesktopDuplicator : IDisposable
             frameAcquired = true;
 
             using var desktop = resource.QueryInterface<ID3D11Texture2D>();
-            // CopyResource needs matching size and format, so this relies on the output still
-            // having the size _staging was created with.
+            // CopyResource needs matching size and format and copies nothing otherwise. After a mode
+            // change the output no longer has the size _staging was created with: the duplication
+            // is dropped, so the caller captures with GDI until it makes one for the new size.
+            if (desktop.Description.Width != _width || desktop.Description.Height != _height)
+            {
+                DisposeDuplication();
+                return false;
+            }
             _context.CopyResource(_staging, desktop);
 
             var mapped = _context.Map(_staging, 0, MapMode.Read, MapFlags.None);

@@ -101,7 +101,7 @@ internal static class DropTargetResolver
             result = default(T),
             error = null
         };
-        Thread thread = new(call.Run);
+        Thread thread = new(call.Run) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         // On timeout the thread is left running and its result is discarded; default maps to null,

@@ -370,7 +370,7 @@ internal sealed class TileEncoder : IDisposable
             pos += 12;
             // The length and rectangle are validated against both the remaining payload and the
             // declared canvas. A tile that extends past w or h is rejected.
-            if (len < 0 || pos + len > payload.Length || r.Right > w || r.Bottom > h)
+            if (len < 0 || len > payload.Length - pos || r.Right > w || r.Bottom > h)
                 throw new InvalidDataException(jc.rz.et());
             // Each tile is copied out, so the returned tiles don't alias the payload buffer.
             tiles.Add((r, payload.AsSpan(pos, len).ToArray()));
