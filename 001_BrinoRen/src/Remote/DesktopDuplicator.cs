@@ -153,7 +153,8 @@ internal sealed class DesktopDuplicator : IDisposable
             // CopyResource needs matching size and format and copies nothing otherwise. After a mode
             // change the output no longer has the size _staging was created with: the duplication
             // is dropped, so the caller captures with GDI until it makes one for the new size.
-            if (desktop.Description.Width != _width || desktop.Description.Height != _height)
+            var described = desktop.Description;
+            if (described.Width != _width || described.Height != _height)
             {
                 DisposeDuplication();
                 return false;
